@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
@@ -9,7 +10,7 @@ using RadialMenuApp.Models;
 namespace RadialMenuApp.Services;
 
 /// <summary>Интерактивный жизненный цикл триала и активированной лицензии.</summary>
-public sealed class LicenseService : IDisposable
+public sealed partial class LicenseService : IDisposable
 {
     /// <summary>
     /// Refreshes are skipped until this much time has passed since the last sync. The skip only

@@ -1,0 +1,9 @@
+namespace RadialMenuApp.Controls;
+
+public enum ParticleShape
+{
+    Square,
+    Streak,
+    Confetti,
+    Shard
+}
