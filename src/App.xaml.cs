@@ -44,8 +44,8 @@ public partial class App : Application
 
     private async Task RefreshLicenseAsync()
     {
-        var result = await _license.RefreshAsync();
-        if (!result.Ok) Log.Warn($"Licence refresh: {result.Message}");
+        // Failures keep the stored state; the settings show whatever the refresh left.
+        await _license.RefreshAsync();
         _settings?.UpdateLicenseView();
     }
 

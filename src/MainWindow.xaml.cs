@@ -22,8 +22,8 @@ public partial class MainWindow : Window
     private const double SizePx = 440;
     private const double Center = SizePx / 2;
     private const double InnerRadius = 58;
-    // Matches PetalGeometryFactory.ReferenceOuterRadius, so corner sizes are used as tuned.
-    private const double OuterRadius = 158;
+    // The radius the petal corners were tuned at.
+    private const double OuterRadius = PetalGeometryFactory.ReferenceOuterRadius;
     // The Tiles shape insets its ring by 7 px inside and 4 px outside at the reference radius.
     private const double TileInnerRadius = InnerRadius + 7;
     private const double TileOuterRadius = OuterRadius - 4;
