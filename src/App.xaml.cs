@@ -89,7 +89,6 @@ public partial class App : Application
             ContextMenuStrip = menu,
             Visible = true
         };
-        _trayIcon.DoubleClick += (_, _) => ShowSettings(atLicense: false);
         // The tray menu is not WPF, so it follows a language change by hand.
         Strings.Current.PropertyChanged += (_, _) =>
         {
