@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
+using System.Windows.Threading;
 using RadialMenuApp.Localization;
 using RadialMenuApp.Models;
 using RadialMenuApp.Services;
@@ -36,10 +37,12 @@ public partial class App : Application
         // With no window handle the hotkey message arrives in this thread's queue.
         ComponentDispatcher.ThreadFilterMessage += OnThreadMessage;
         if (!RegisterHotKey(IntPtr.Zero, HotkeyId, ModControl | ModAlt | ModNoRepeat, VirtualKeySpace))
-            MessageBox.Show(Strings.Get("HotkeyUnavailable"), "Radialy", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(Strings.Get("HotkeyUnavailable"), "RadialMenuApp", MessageBoxButton.OK, MessageBoxImage.Warning);
 
         if (!_license.CanOpenMenuNow) ShowSettings(atLicense: true);
         _ = RefreshLicenseAsync();
+        // A resident program outlives its token; RefreshAsync itself decides whether the server is due.
+        _ = new DispatcherTimer(TimeSpan.FromHours(1), DispatcherPriority.Background, (_, _) => _ = RefreshLicenseAsync(), Dispatcher);
     }
 
     private async Task RefreshLicenseAsync()
@@ -67,6 +70,8 @@ public partial class App : Application
             _settings.Closed += (_, _) => _settings = null;
         }
 
+        // The state is judged now, so a trial that ran out since the last hotkey press shows as expired.
+        _license.Reevaluate();
         _settings.UpdateLicenseView();
         if (atLicense)
         {

@@ -508,6 +508,8 @@ public partial class MainWindow : Window
         {
             // The click is marked handled so the root window does not also react to it.
             e.Handled = true;
+            // Petals stay hit-testable until Hide; a click during the close must not act again.
+            if (_isClosing) return;
             WpfPoint pulseOrigin = Offset(Polar(GetPetalContentRadius(count), mid));
             PlayShockwave(pulseOrigin, ColorFrom(style.HoverFills[index % style.HoverFills.Length]));
             if (item.HasChildren && !_isInSubmenu)

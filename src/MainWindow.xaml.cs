@@ -599,7 +599,15 @@ public partial class MainWindow : Window
         if (playParticles && MenuSurfaceTransition.IsClosing(closeEffect))
         {
             CancelPendingOpenAnimation();
-            _surfaceTransition = new MenuSurfaceTransition(Root, SurfaceSources(), closeEffect, () => FinishHide(generation));
+            var sources = SurfaceSources();
+            // A held open animation outranks the transition's hiding of its sources; each keeps the value it shows.
+            foreach (var source in sources)
+            {
+                var shown = source.Opacity;
+                source.BeginAnimation(OpacityProperty, null);
+                source.Opacity = shown;
+            }
+            _surfaceTransition = new MenuSurfaceTransition(Root, sources, closeEffect, () => FinishHide(generation));
             return;
         }
 
@@ -610,8 +618,12 @@ public partial class MainWindow : Window
             // An open still under way is reversed from where it stands.
             var progress = _surfaceTransition?.CurrentProgress ?? 1;
             CancelPendingOpenAnimation();
-            _surfaceTransition = new MenuSurfaceTransition(Root, SurfaceSources(), "RandomDepth",
-                () => FinishHide(generation), reverse: true, appearanceOrder: _depthOrder, startProgress: progress);
+            _surfaceTransition = new MenuSurfaceTransition(Root, SurfaceSources(), "RandomDepth", () =>
+            {
+                // The transition has put the petals back; they stay unseen while particles still fly.
+                MenuCanvas.Opacity = 0;
+                FinishHide(generation);
+            }, reverse: true, appearanceOrder: _depthOrder, startProgress: progress);
             return;
         }
 
@@ -825,10 +837,15 @@ public partial class MainWindow : Window
             };
             if (item.HasPath && !IconService.IsWebUrl(item.Path))
             {
-                // The menu picks the icon up after its next close.
+                // A hidden, idle menu is rebuilt at once, so the next open shows the icon; else after its close.
+                // A placeholder no longer in the menu belongs to an older build; the current one loads its own.
                 var path = item.Path;
                 IconService.EnsureIconCachedAsync(path, 32).ContinueWith(_ => Dispatcher.BeginInvoke(() =>
-                    _iconRefreshPending |= IconService.GetMemoryIcon(path, 32) is not null), TaskScheduler.Default);
+                {
+                    if (IconService.GetMemoryIcon(path, 32) is null || !icon.IsDescendantOf(MenuCanvas)) return;
+                    if (IsVisible || _isClosing) _iconRefreshPending = true;
+                    else RequestRebuild();
+                }), TaskScheduler.Default);
             }
         }
 

@@ -109,9 +109,10 @@ public partial class SettingsWindow : Window
     private void Submenu_Click(object sender, RoutedEventArgs e)
     {
         var slot = Slot(sender);
+        // A saved submenu loads only its filled children, so Submenu tops it up with blank slots again.
+        if (!slot.IsSubmenu) slot.Clear();
+        while (slot.Children.Count < SubmenuSlotCount) slot.Children.Add(new PetalViewModel());
         if (slot.IsSubmenu) return;
-        slot.Clear();
-        for (int i = 0; i < SubmenuSlotCount; i++) slot.Children.Add(new PetalViewModel());
         slot.IsSubmenu = true;
         slot.DisplayName = Strings.Get("Submenu");
     }
@@ -134,6 +135,8 @@ public partial class SettingsWindow : Window
         _config.MagneticHover = MagneticBox.IsChecked == true;
         _config.ClickShockwave = ShockwaveBox.IsChecked == true;
         _config.Language = (string)LanguageBox.SelectedValue;
+        // The message below and every text after it are in the new language.
+        Strings.SetLanguage(_config.Language);
         try
         {
             _config.Save();
@@ -145,8 +148,9 @@ public partial class SettingsWindow : Window
             SaveMessage.Text = Strings.Get("SettingsSaveFailed");
         }
 
+        // The rows' status and submenu texts are computed, so they are read again.
+        SlotList.Items.Refresh();
         // The menu follows the edited config even when the file could not be written.
-        Strings.SetLanguage(_config.Language);
         FillChoices(_config.MenuAnimation, _config.CloseEffect, _config.PetalShape, _config.Language);
         UpdateLicenseView();
         _saved();
