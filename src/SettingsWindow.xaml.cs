@@ -89,7 +89,7 @@ public partial class SettingsWindow : Window
     {
         if (picked is null) return;
         // A picked path turns a submenu back into a single petal.
-        slot.Children.Clear();
+        while (slot.Children.Count > 0) slot.Children.RemoveAt(slot.Children.Count - 1);
         slot.IsSubmenu = false;
         slot.Path = picked.Path;
         slot.DisplayName = picked.DisplayName;

@@ -347,7 +347,7 @@ public sealed class MenuSurfaceTransition : IDisposable
             petal.Scale.ScaleX = petal.Scale.ScaleY = matrixScale;
             petal.Translate.X = petal.Hub ? 0 : petal.Offset.X * (matrixScale - 1);
             petal.Translate.Y = petal.Hub ? 0 : petal.Offset.Y * (matrixScale - 1);
-            petal.Source.Opacity = Smooth(0, 1, local);
+            petal.Source.SetCurrentValue(UIElement.OpacityProperty, Smooth(0, 1, local));
         }
         foreach (var (effect, panel) in _fluids)
             effect.Progress = panel

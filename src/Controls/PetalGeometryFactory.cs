@@ -141,12 +141,12 @@ public static class PetalGeometryFactory
                 Point innerCcwNear = Polar(center, inner, i0 + dAngInner);
                 Point innerCwNear = Polar(center, inner, i1 - dAngInner);
                 context.QuadraticBezierTo(innerCwFar, innerCwNear, isStroked: true, isSmoothJoin: false);
-                context.ArcTo(innerCcwNear, new Size(inner, inner), 0, isLargeArc: false, SweepDirection.Counterclockwise, isStroked: true, isSmoothJoin: false);
+                context.ArcTo(innerCcwNear, new Size(inner, inner), 0, isLargeArc: i1 - dAngInner - (i0 + dAngInner) > System.Math.PI, SweepDirection.Counterclockwise, isStroked: true, isSmoothJoin: false);
                 context.QuadraticBezierTo(innerCcwStart, innerStart, isStroked: true, isSmoothJoin: false);
             }
             else
             {
-                context.ArcTo(innerStart, new Size(inner, inner), 0, isLargeArc: false, SweepDirection.Counterclockwise, isStroked: true, isSmoothJoin: false);
+                context.ArcTo(innerStart, new Size(inner, inner), 0, isLargeArc: i1 - i0 > System.Math.PI, SweepDirection.Counterclockwise, isStroked: true, isSmoothJoin: false);
             }
         }
         streamGeometry.Freeze();

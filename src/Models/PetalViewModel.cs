@@ -176,7 +176,8 @@ public sealed class PetalViewModel : INotifyPropertyChanged
         // known.
         IconService.InvalidateIcon(Path);
         Path = "";
-        Children.Clear();
+        // Removed one by one, so each child's change handler is detached; a Reset lists no old items.
+        while (Children.Count > 0) Children.RemoveAt(Children.Count - 1);
         IsSubmenu = false;
     }
 
