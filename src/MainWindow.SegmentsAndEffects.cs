@@ -255,9 +255,9 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Particle size follows the configured menu size relative to MenuSizePx, clamped to the range
-    /// SpiralStartScale to 1.25.
+    /// MinDustScale to 1.25.
     /// </summary>
-    private double DustScale => Math.Clamp(_config.GetMenuSize() / MenuSizePx, SpiralStartScale, 1.25);
+    private double DustScale => Math.Clamp(_config.GetMenuSize() / MenuSizePx, MinDustScale, 1.25);
 
     private (double Inner, double Outer) DustRadii() => _config.GetPetalShape() == "Tiles"
         ? (TileInnerRadius, TileOuterRadius)
@@ -412,7 +412,7 @@ public partial class MainWindow : Window
 
         string kind = _config.GetPetalShape();
         Geometry geometry = PetalGeometryFactory.Create(kind, new WpfPoint(Center, Center), InnerRadius, OuterRadius, 4, start, end);
-        PetalShape path = new()
+        PetalShape shape = new()
         {
             Width = SizePx,
             Height = SizePx,
@@ -441,7 +441,7 @@ public partial class MainWindow : Window
                 Opacity = style.GlowOpacity,
                 RenderingBias = RenderingBias.Performance
             };
-            path.Effect = glow;
+            shape.Effect = glow;
         }
 
         // A transparent Path built from the static geometry takes the clicks. The animated
@@ -461,7 +461,7 @@ public partial class MainWindow : Window
             IsHitTestVisible = false
         };
 
-        visualLayer.Children.Add(path);
+        visualLayer.Children.Add(shape);
         AddIconOrPlaceholder(content, item, mid, count);
         visualLayer.Children.Add(content);
 
@@ -469,14 +469,14 @@ public partial class MainWindow : Window
         group.Children.Add(hit);
         // Hover colours cycle when there are more petals than style.HoverFills entries, and the
         // same colour is used for dust and the click ripple.
-        Color shardColor = ColorFrom(style.HoverFills[index % style.HoverFills.Length]);
-        _segments.Add(new SegmentVisual(group, visualLayer, content, path, scaleTransform,
-            translateTransform, mid, start, end, index, shardColor));
+        Color dustColor = ColorFrom(style.HoverFills[index % style.HoverFills.Length]);
+        _segments.Add(new SegmentVisual(group, visualLayer, content, shape, scaleTransform,
+            translateTransform, mid, start, end, index, dustColor));
 
         group.MouseEnter += (_, _) =>
         {
             EndAnimationCache();
-            path.Fill = BrushFrom(style.HoverFills[index % style.HoverFills.Length]);
+            shape.Fill = BrushFrom(style.HoverFills[index % style.HoverFills.Length]);
             // With magnetic hover on, the pointer handler owns these transforms, so the hover
             // animation is skipped here to avoid the two fighting.
             if (!_config.MagneticHover && _surfaceTransition?.UsesLiveVisuals != true)
@@ -491,7 +491,7 @@ public partial class MainWindow : Window
         };
         group.MouseLeave += (_, _) =>
         {
-            path.Fill = PetalBrush(style);
+            shape.Fill = PetalBrush(style);
             if (!_config.MagneticHover && _surfaceTransition?.UsesLiveVisuals != true)
             {
                 AnimateHover(scaleTransform, translateTransform, 1, 0, 0);

@@ -65,7 +65,7 @@ public partial class MainWindow : Window
     // Half a petal's span: the centre's start scale and the magnetic falloff both use it.
     private const double StaggerStartScale = 0.5;
     // The smallest dust scale, reached by the smallest menus.
-    private const double SpiralStartScale = 0.6;
+    private const double MinDustScale = 0.6;
     private const double MagneticScaleGain = 0.06;
     private const double HoverScale = 1.04;
     private static readonly TimeSpan HoverAnimationDuration = TimeSpan.FromMilliseconds(140);

@@ -113,13 +113,13 @@ public static class PetalGeometryFactory
         double dAngInner = System.Math.Min(corner / inner, (i1 - i0) / 3);
 
         Point innerStart = Polar(center, roundInner ? inner + corner : inner, i0);
-        Point outerCw = Polar(center, outer - corner, a0);
-        Point cornerStart = Polar(center, outer, a0);
-        Point cornerEnd = Polar(center, outer, a0 + dAng);
-        Point cornerMidA = Polar(center, outer, a1 - dAng);
-        Point outerCcw = Polar(center, outer, a1);
-        Point cornerMidB = Polar(center, outer - corner, a1);
-        Point innerCcw = Polar(center, roundInner ? inner + corner : inner, i1);
+        Point edgeCorner0 = Polar(center, outer - corner, a0);
+        Point corner0 = Polar(center, outer, a0);
+        Point arcStart = Polar(center, outer, a0 + dAng);
+        Point arcEnd = Polar(center, outer, a1 - dAng);
+        Point corner1 = Polar(center, outer, a1);
+        Point edgeCorner1 = Polar(center, outer - corner, a1);
+        Point innerEnd = Polar(center, roundInner ? inner + corner : inner, i1);
 
         // Measures only the plain arc between the two rounded corners.
         bool isLargeArc = a1 - dAng - (a0 + dAng) > System.Math.PI;
@@ -128,21 +128,21 @@ public static class PetalGeometryFactory
         using (var context = streamGeometry.Open())
         {
             context.BeginFigure(innerStart, isFilled: true, isClosed: true);
-            context.LineTo(outerCw, isStroked: true, isSmoothJoin: false);
-            context.QuadraticBezierTo(cornerStart, cornerEnd, isStroked: true, isSmoothJoin: false);
-            context.ArcTo(cornerMidA, new Size(outer, outer), 0, isLargeArc, SweepDirection.Clockwise, isStroked: true, isSmoothJoin: false);
-            context.QuadraticBezierTo(outerCcw, cornerMidB, isStroked: true, isSmoothJoin: false);
-            context.LineTo(innerCcw, isStroked: true, isSmoothJoin: false);
+            context.LineTo(edgeCorner0, isStroked: true, isSmoothJoin: false);
+            context.QuadraticBezierTo(corner0, arcStart, isStroked: true, isSmoothJoin: false);
+            context.ArcTo(arcEnd, new Size(outer, outer), 0, isLargeArc, SweepDirection.Clockwise, isStroked: true, isSmoothJoin: false);
+            context.QuadraticBezierTo(corner1, edgeCorner1, isStroked: true, isSmoothJoin: false);
+            context.LineTo(innerEnd, isStroked: true, isSmoothJoin: false);
 
             if (roundInner)
             {
-                Point innerCwFar = Polar(center, inner, i1);
-                Point innerCcwStart = Polar(center, inner, i0);
-                Point innerCcwNear = Polar(center, inner, i0 + dAngInner);
-                Point innerCwNear = Polar(center, inner, i1 - dAngInner);
-                context.QuadraticBezierTo(innerCwFar, innerCwNear, isStroked: true, isSmoothJoin: false);
-                context.ArcTo(innerCcwNear, new Size(inner, inner), 0, isLargeArc: i1 - dAngInner - (i0 + dAngInner) > System.Math.PI, SweepDirection.Counterclockwise, isStroked: true, isSmoothJoin: false);
-                context.QuadraticBezierTo(innerCcwStart, innerStart, isStroked: true, isSmoothJoin: false);
+                Point innerCorner1 = Polar(center, inner, i1);
+                Point innerCorner0 = Polar(center, inner, i0);
+                Point innerArcEnd = Polar(center, inner, i0 + dAngInner);
+                Point innerArcStart = Polar(center, inner, i1 - dAngInner);
+                context.QuadraticBezierTo(innerCorner1, innerArcStart, isStroked: true, isSmoothJoin: false);
+                context.ArcTo(innerArcEnd, new Size(inner, inner), 0, isLargeArc: i1 - dAngInner - (i0 + dAngInner) > System.Math.PI, SweepDirection.Counterclockwise, isStroked: true, isSmoothJoin: false);
+                context.QuadraticBezierTo(innerCorner0, innerStart, isStroked: true, isSmoothJoin: false);
             }
             else
             {

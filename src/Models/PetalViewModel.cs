@@ -246,8 +246,8 @@ public sealed class PetalViewModel : INotifyPropertyChanged
 
         if (e.NewItems != null)
         {
-            foreach (PetalViewModel new_ in e.NewItems)
-                new_.PropertyChanged += OnChildPropertyChanged;
+            foreach (PetalViewModel added in e.NewItems)
+                added.PropertyChanged += OnChildPropertyChanged;
         }
 
         RaiseChildAggregates();
