@@ -60,7 +60,7 @@ internal static class SlotEditHelper
             displayName = UrlInputWindow.GetDefaultDisplayName(dialog.Url);
         }
 
-        return new PickedItem(dialog.Url, displayName!);
+        return new PickedItem(dialog.Url, displayName);
     }
 
     private static string GetFolderDisplayName(string path)

@@ -36,7 +36,7 @@ public static class BrickMaskFactory
 
     public static DrawingBrush Create(Rect area, Rect viewport, double progress, bool assembling)
     {
-        var brush = new DrawingBrush(BuildDrawing(area, progress, assembling))
+        return new DrawingBrush(BuildDrawing(area, progress, assembling))
         {
             ViewboxUnits = BrushMappingMode.Absolute,
             Viewbox = viewport,
@@ -45,7 +45,6 @@ public static class BrickMaskFactory
             Stretch = Stretch.None,
             TileMode = TileMode.None
         };
-        return brush;
     }
 
     private static DrawingGroup BuildDrawing(Rect area, double progress, bool assembling)

@@ -15,7 +15,7 @@ public static class ClockMaskFactory
 
     public static DrawingBrush Create(Point center, double radius, Rect viewport, double startAngle, double span)
     {
-        var brush = new DrawingBrush(BuildDrawing(center, radius, startAngle, span))
+        return new DrawingBrush(BuildDrawing(center, radius, startAngle, span))
         {
             ViewboxUnits = BrushMappingMode.Absolute,
             Viewbox = viewport,
@@ -24,7 +24,6 @@ public static class ClockMaskFactory
             Stretch = Stretch.None,
             TileMode = TileMode.None
         };
-        return brush;
     }
 
     private static DrawingGroup BuildDrawing(Point center, double radius, double startAngle, double span)

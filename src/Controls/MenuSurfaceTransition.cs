@@ -14,7 +14,7 @@ public sealed class MenuSurfaceTransition : IDisposable
     private readonly Panel _host;
     private readonly Canvas _overlay;
     private readonly List<Surface> _surfaces = [];
-    private readonly List<(CapillarySurfaceEffect Effect, bool Panel)> _fluids = [];
+    private readonly List<(CapillarySurfaceEffect Effect, bool Hub)> _fluids = [];
     private readonly List<LivePetal> _livePetals = [];
     private readonly List<SmokePuff> _smoke = [];
     private readonly List<Image> _smokeSources = [];
@@ -85,20 +85,20 @@ public sealed class MenuSurfaceTransition : IDisposable
                     context.DrawRectangle(
                         new VisualBrush(source) { Stretch = Stretch.Fill },
                         null, new(0, 0, bounds.Width, bounds.Height));
-                var powerTarget = new RenderTargetBitmap(
+                var renderTarget = new RenderTargetBitmap(
                     Math.Max(1, (int)Math.Ceiling(bounds.Width * scale)),
                     Math.Max(1, (int)Math.Ceiling(bounds.Height * scale)),
                     96 * scale, 96 * scale, PixelFormats.Pbgra32);
-                powerTarget.Render(drawing);
-                powerTarget.Freeze();
-                bitmap = powerTarget;
+                renderTarget.Render(drawing);
+                renderTarget.Freeze();
+                bitmap = renderTarget;
             }
             _surfaces.Add(new(source, source.Opacity, bounds, bitmap));
         }
         var extent = Rect.Empty;
         foreach (var surface in _surfaces) extent.Union(surface.Bounds);
-        // When no surface qualifies, the 158 fallback keeps smoke sizes at their authored scale.
-        _radius = extent.IsEmpty ? 158 : Math.Max(1, Math.Max(extent.Width, extent.Height) / 2);
+        // When no surface qualifies, the reference radius keeps smoke sizes at their authored scale.
+        _radius = extent.IsEmpty ? PetalGeometryFactory.ReferenceOuterRadius : Math.Max(1, Math.Max(extent.Width, extent.Height) / 2);
         // The last surface is the hub, so only the surfaces before it count as petals. An order is
         // accepted only if it is a permutation of 0..petalCount-1. Anything else, including a
         // length mismatch or duplicates, falls back to a fresh shuffle. With no surfaces,
@@ -214,9 +214,9 @@ public sealed class MenuSurfaceTransition : IDisposable
             _overlay.Children.Add(source);
             _smokeSources.Add(source);
         }
-        // Puff sizes are authored for a 158-px radius;
+        // Puff sizes are authored for the reference outer radius;
         // the actual radius scales them.
-        var unit = _radius / 158;
+        var unit = _radius / PetalGeometryFactory.ReferenceOuterRadius;
         var puffCount = Random.Shared.Next(11, 15);
         // Smoke explodes in an arbitrary direction.
         var phase = Random.Shared.NextDouble() * Math.PI * 2;
@@ -349,8 +349,8 @@ public sealed class MenuSurfaceTransition : IDisposable
             petal.Translate.Y = petal.Hub ? 0 : petal.Offset.Y * (matrixScale - 1);
             petal.Source.SetCurrentValue(UIElement.OpacityProperty, Smooth(0, 1, local));
         }
-        foreach (var (effect, panel) in _fluids)
-            effect.Progress = panel
+        foreach (var (effect, hub) in _fluids)
+            effect.Progress = hub
                 ? Math.Clamp((progress - .18) / .82, 0, 1) : progress;
         foreach (var source in _smokeSources)
             source.Opacity = 1 - Smooth(.04, .28, progress);
